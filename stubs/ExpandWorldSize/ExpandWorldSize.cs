@@ -1,5 +1,5 @@
-// Stand-in for the expand_world_size plugin: its world radius in its own .cfg, and the minimap
-// sizing that the DeepNorthShaderFix plugin calls and patches.
+// Stand-in for the expand_world_size plugin: its world radius and stretch in its own .cfg, the
+// stretched terrain, and the minimap sizing that the DeepNorthShaderFix plugin calls and patches.
 using System;
 using System.Runtime.CompilerServices;
 using BepInEx;
@@ -14,11 +14,15 @@ namespace ExpandWorldSize
     {
         public const string GUID = "expand_world_size";
         internal static ConfigEntry<float> WorldRadius;
+        internal static ConfigEntry<float> StretchWorld;
         private readonly Harmony _harmony = new(GUID);
 
         private void Awake()
         {
             WorldRadius = Config.Bind("1. General", "World radius", 10000f, new ConfigDescription("Radius of the world."));
+            StretchWorld = Config.Bind("1. General", "Stretch world", 1f, new ConfigDescription("Stretches the terrain."));
+            foreach (string method in new[] { "GetBiomeHeight", "GetBaseHeight" })
+                _harmony.Patch(AccessTools.Method(typeof(WorldGenerator), method), prefix: new HarmonyMethod(typeof(EWS), nameof(Stretch)));
             // As the plugin does, the minimap is sized from its config before the world map is drawn.
             _harmony.Patch(AccessTools.Method(typeof(Minimap), nameof(Minimap.GenerateWorldMap)),
                 prefix: new HarmonyMethod(typeof(EWS), nameof(BeforeGenerateWorldMap)));
@@ -31,6 +35,12 @@ namespace ExpandWorldSize
         }
 
         private static void BeforeGenerateWorldMap() => MapGeneration.ConfigReady();
+
+        private static void Stretch(ref float wx, ref float wy)
+        {
+            wx /= StretchWorld.Value;
+            wy /= StretchWorld.Value;
+        }
     }
 
     public static class MapGeneration

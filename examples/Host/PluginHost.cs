@@ -52,6 +52,8 @@ namespace Host
         {
             Time.unscaledTime = Time.realtimeSinceStartup;
             ThreadingHelper.RunQueuedCalls();
+            // The game's network delivers what it received since the last frame.
+            ZNet.instance?.Update();
             foreach (var plugin in _plugins.ToArray()) Call(plugin, "Update");
             foreach (var plugin in _plugins.ToArray()) plugin.StepCoroutines();
             Thread.Sleep(10);

@@ -13,15 +13,13 @@ namespace DeepNorthShaderFix.Tests
 {
     public class PoleShaderTests
     {
-        private static bool AllPatched() => Session.Materials.All(m => m.shader.SourceFile != null);
-
         [Fact]
         public void PatchesTheFiveShadersForTheRadiusAndMovesEveryMaterial()
         {
             using var session = new Session(20000f);
             session.Settle();
             session.Game.LoadWorld("Patched", Game.SavedExploration(7, 2048, _ => false));
-            Assert.True(session.Host.RunUntil(AllPatched, 2));
+            Assert.True(session.Host.RunUntil(Session.AllPatched, 2));
 
             string[] files = Directory.GetFiles(session.CacheFolder);
             Assert.Equal(5, files.Length);
@@ -107,7 +105,7 @@ namespace DeepNorthShaderFix.Tests
                 second.Settle();
                 Assert.Equal(built.Keys.OrderBy(f => f), Directory.GetFiles(second.CacheFolder).OrderBy(f => f));
                 foreach (var file in built) Assert.Equal(file.Value, File.GetLastWriteTimeUtc(file.Key));
-                Assert.True(AllPatched());
+                Assert.True(Session.AllPatched());
             }
 
             Directory.Delete(root, true);
@@ -130,7 +128,7 @@ namespace DeepNorthShaderFix.Tests
             Assert.True(session.Host.RunUntil(() => late.shader.SourceFile != null, 2));
 
             new ZNetScene().Awake();
-            Assert.True(session.Host.RunUntil(AllPatched, 2));
+            Assert.True(session.Host.RunUntil(Session.AllPatched, 2));
         }
 
         [Fact]
@@ -151,10 +149,10 @@ namespace DeepNorthShaderFix.Tests
         {
             using var session = new Session(20000f);
             session.Settle();
-            Assert.True(AllPatched());
+            Assert.True(Session.AllPatched());
             DeepNorthShaderFixPlugin.WorldRadius.Value = 10000f;
             session.Settle();
-            Assert.All(Session.Materials, m => Assert.Null(m.shader.SourceFile));
+            Assert.True(Session.AllVanilla());
             Assert.Empty(Resources.FindObjectsOfTypeAll<AssetBundle>());
         }
 
@@ -165,7 +163,7 @@ namespace DeepNorthShaderFix.Tests
             using var session = new Session(20000f);
             session.Host.RunFor(0.5);
             Assert.False(Directory.Exists(session.CacheFolder));
-            Assert.All(Session.Materials, m => Assert.Null(m.shader.SourceFile));
+            Assert.True(Session.AllVanilla());
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using caldebex.DeepNorthShaderFix;
 using ExpandWorldSize;
@@ -51,6 +52,13 @@ namespace DeepNorthShaderFix.Tests
 
         public static Material[] Materials => Resources.FindObjectsOfTypeAll<Material>();
 
+        public static bool AllPatched() => Materials.All(m => m.shader.SourceFile != null);
+        public static bool AllVanilla() => Materials.All(m => m.shader.SourceFile == null);
+
+        /// <summary>Sets World radius in a .cfg as a player edits it.</summary>
+        public static void Edit(string configPath, float radius) =>
+            File.WriteAllText(configPath, Regex.Replace(File.ReadAllText(configPath), "World radius = .*", "World radius = " + radius));
+
         public void Start() => Host.Load(typeof(EWS), typeof(DeepNorthShaderFixPlugin));
 
         /// <summary>Runs frames until the plugin has applied its radius.</summary>
@@ -59,6 +67,7 @@ namespace DeepNorthShaderFix.Tests
         public void Dispose()
         {
             SystemInfo.graphicsDeviceType = GraphicsDeviceType.Direct3D11;
+            ZNet.instance?.Shutdown();
             if (DeepNorthShaderFixPlugin.WorldRadius != null && Host.Plugins.Count > 0)
             {
                 DeepNorthShaderFixPlugin.WorldRadius.Value = 10000f;
@@ -69,7 +78,6 @@ namespace DeepNorthShaderFix.Tests
             ManualLogSource.LineWritten -= OnLine;
             Minimap.instance = null;
             WorldGenerator.instance = null;
-            ZNet.instance = null;
             if (_ownRoot) Directory.Delete(Root, true);
         }
 

@@ -133,11 +133,10 @@ namespace BepInEx.Configuration
         /// <summary>Values read from the file for keys not bound yet.</summary>
         private readonly Dictionary<ConfigDefinition, string> _orphans = new();
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }

@@ -63,7 +63,8 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone { get; protected set; } = true;
+        /// <summary>The stand-in loads at once, so a request is done when it is returned.</summary>
+        public bool isDone => true;
     }
 
     public class MonoBehaviour : Object

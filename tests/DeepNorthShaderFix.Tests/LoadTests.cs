@@ -29,5 +29,15 @@ namespace DeepNorthShaderFix.Tests
 
             Assert.Equal(0, OwnedPatches());
         }
+
+        [Fact]
+        public void LoadWritesTheConfigWhenServerSyncSetupFails()
+        {
+            using var session = new Session(start: false);
+            File.WriteAllText(session.ConfigPath, "[1 - General]\nLock Configuration = yes\n");
+            session.Start();
+            Assert.Contains(session.Errors, line => line.Contains("[ConfigSync]"));
+            Assert.Contains("World radius = 10000", File.ReadAllText(session.ConfigPath));
+        }
     }
 }

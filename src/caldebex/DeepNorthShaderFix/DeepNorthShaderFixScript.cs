@@ -112,10 +112,7 @@ public class DeepNorthShaderFixPlugin : BaseUnityPlugin
 
     private void EndConfigSetup(bool syncReady)
     {
-        if (syncReady)
-        {
-            Config.Save();
-        }
+        Config.Save();
 
         Config.SaveOnConfigSet = true;
 

@@ -44,7 +44,7 @@ namespace DeepNorthShaderFix.Tests
             using var session = new Session();
             var code = new List<CodeInstruction> { new(OpCodes.Ldc_R4, 4000f), new(OpCodes.Ldc_R8, 12000.0), new(OpCodes.Ldc_R8, 4000.0), new(OpCodes.Ldc_R4, 5f) };
             var result = ((IEnumerable<CodeInstruction>)AccessTools.Method(typeof(DeepNorthWaveFadePatch), "Transpiler").Invoke(null, new object[] { code })).ToList();
-            Assert.Equal(new[] { "YOffset", "MinDistance", "YOffsetWide" }, result.Take(3).Select(i => ((System.Reflection.MethodInfo)i.operand).Name));
+            Assert.Equal(new[] { "YOffset", "MinDistanceWide", "YOffsetWide" }, result.Take(3).Select(i => ((System.Reflection.MethodInfo)i.operand).Name));
             Assert.Equal(OpCodes.Ldc_R4, result[3].opcode);
             Assert.Contains(session.Log, l => l.Contains("DeepNorthWaveFade: expected 2 constants, replaced 3"));
         }

@@ -26,17 +26,17 @@ namespace caldebex.DeepNorthShaderFix
         /// </summary>
         public static float YOffset() => DeepNorthShaderFixPlugin.WorldRadius.Value * 2.0f / 5.0f;
         public static double YOffsetWide() => DeepNorthShaderFixPlugin.WorldRadius.Value * 2.0 / 5.0;
-        public static float MinDistanceNarrow() => DeepNorthShaderFixPlugin.WorldRadius.Value * 6.0f / 5.0f;
-        public static double MinDistance() => DeepNorthShaderFixPlugin.WorldRadius.Value * 6.0 / 5.0;
+        public static float MinDistance() => DeepNorthShaderFixPlugin.WorldRadius.Value * 6.0f / 5.0f;
+        public static double MinDistanceWide() => DeepNorthShaderFixPlugin.WorldRadius.Value * 6.0 / 5.0;
 
         private static readonly MethodInfo YOffsetSingle =
             SymbolExtensions.GetMethodInfo(() => YOffset());
         private static readonly MethodInfo YOffsetDouble =
             SymbolExtensions.GetMethodInfo(() => YOffsetWide());
         private static readonly MethodInfo MinDistanceSingle =
-            SymbolExtensions.GetMethodInfo(() => MinDistanceNarrow());
-        private static readonly MethodInfo MinDistanceDouble =
             SymbolExtensions.GetMethodInfo(() => MinDistance());
+        private static readonly MethodInfo MinDistanceDouble =
+            SymbolExtensions.GetMethodInfo(() => MinDistanceWide());
 
         private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
         {
@@ -64,8 +64,8 @@ namespace caldebex.DeepNorthShaderFix
             {
                 // Exact comparison is enough because these are the literal operands. Each call
                 // returns the same stack type as the load it replaces.
-                if (single == 4000.0f) return YOffsetSingle;
-                if (single == 12000.0f) return MinDistanceSingle;
+                if (single == VanillaYOffset) return YOffsetSingle;
+                if (single == VanillaMinDistance) return MinDistanceSingle;
             }
             else if (instruction.opcode == OpCodes.Ldc_R8 &&
                 instruction.operand is double wide)

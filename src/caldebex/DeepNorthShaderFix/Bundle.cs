@@ -152,7 +152,7 @@ internal sealed class SerializedFile
 
         p = 32;
         file.DataOffset = BundleReader.ReadInt64BE(b, ref p);
-        p = 48;
+        p = HeaderSize;
         // Skips the string at offset 48 and the four bytes after it.
         BundleReader.ReadString(b, ref p);
         p += 4;

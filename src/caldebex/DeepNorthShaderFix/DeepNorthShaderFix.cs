@@ -315,12 +315,12 @@ namespace caldebex.DeepNorthShaderFix
                 var node = queue.GetSerializedNode();
                 // The first 48 bytes are enough to learn where the metadata ends, and the metadata
                 // is then read to that point.
-                byte[] prefix = queue.Read(node.Offset, 48);
+                byte[] prefix = queue.Read(node.Offset, SerializedFile.HeaderSize);
                 var file = SerializedFile.Parse(queue.Read(node.Offset, SerializedFile.MetadataEnd(prefix)));
-                var container = file.GetSingle(142);
+                var container = file.GetSingle(SerializedFile.AssetBundleClassId);
                 byte[] payload = queue.Read(node.Offset + file.DataOffset + container.ByteStart, (int)container.ByteSize);
                 var target = file.GetByPathId(SerializedFile.FindContainerPathId(payload, assetPath));
-                if (target.ClassId != 48)
+                if (target.ClassId != SerializedFile.ShaderClassId)
                     throw new InvalidDataException(assetPath + " is not a shader");
                 return new ShaderSource
                 {
@@ -358,7 +358,7 @@ namespace caldebex.DeepNorthShaderFix
                     Bundle = bundle,
                     Serialized = data,
                     File = file,
-                    Shader = file.GetSingle(48)
+                    Shader = file.GetSingle(SerializedFile.ShaderClassId)
                 };
             }
         }

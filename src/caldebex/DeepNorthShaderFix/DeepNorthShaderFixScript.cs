@@ -335,8 +335,8 @@ internal static class PoleShaders
     /// </summary>
     private static readonly List<string> RetiredFiles = new();
 
-    private static float _requestedRadius = 10000f;
-    private static float _appliedRadius = 10000f;
+    private static float _requestedRadius = ShaderPatcher.VanillaRadius;
+    private static float _appliedRadius = ShaderPatcher.VanillaRadius;
     /// <summary>
     /// Only one Apply runs at a time. A radius requested during a build is seen by Tick once _busy
     /// clears.
@@ -400,7 +400,7 @@ internal static class PoleShaders
     {
         Dictionary<ShaderTarget, PendingShader> loaded = new();
 
-        if (radius != 10000f)
+        if (radius != ShaderPatcher.VanillaRadius)
         {
             string softRef = Path.Combine(Application.streamingAssetsPath, SoftRefFolder);
             string cacheFolder = Path.Combine(Paths.CachePath, "DeepNorthShaderFix");

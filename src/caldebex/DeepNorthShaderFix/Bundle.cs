@@ -859,35 +859,35 @@ internal static class Lz4
 
         var o = 0;
         var anchor = 0;
-        var i2 = 0;
+        var ip = 0;
         // Input of 12 bytes or fewer skips the loop and becomes one literal run. Empty input
         // encodes as the single byte 0x00.
         var limit = size - MatchSearchLimit;
-        while (i2 < limit)
+        while (ip < limit)
         {
-            var v = BitConverter.ToUInt32(data, i2);
+            var v = BitConverter.ToUInt32(data, ip);
             // A multiplicative hash of the next four bytes, keeping the top 16 bits.
             var h = (int)((v * 2654435761u) >> (32 - HashBits));
             var candidate = table[h];
-            table[h] = i2;
+            table[h] = ip;
             // The four bytes are compared again because different values can share a slot.
-            if (candidate < 0 || i2 - candidate > MaxOffset || BitConverter.ToUInt32(data, candidate) != v)
+            if (candidate < 0 || ip - candidate > MaxOffset || BitConverter.ToUInt32(data, candidate) != v)
             {
-                i2++;
+                ip++;
                 continue;
             }
 
             var length = MinMatch;
-            // Stops a match 5 bytes before the end. Since i2 < size - 12, maxLength is at least 8.
-            var maxLength = size - LastLiterals - i2;
-            while (length < maxLength && data[candidate + length] == data[i2 + length])
+            // Stops a match 5 bytes before the end. Since ip < size - 12, maxLength is at least 8.
+            var maxLength = size - LastLiterals - ip;
+            while (length < maxLength && data[candidate + length] == data[ip + length])
             {
                 length++;
             }
 
-            o = WriteSequence(output, o, data, anchor, i2 - anchor, i2 - candidate, length);
-            i2 += length;
-            anchor = i2;
+            o = WriteSequence(output, o, data, anchor, ip - anchor, ip - candidate, length);
+            ip += length;
+            anchor = ip;
         }
 
         return Finish(output, o, data, anchor, size - anchor);

@@ -232,16 +232,16 @@ namespace caldebex.DeepNorthShaderFix
         private static ShaderBlob? TryRead(byte[] b, int p, int end)
         {
             int platforms = ReadInt(b, p);
-            // Bounds of 1–8 platforms and names of 0–40 are plausibility limits that reject most
-            // offsets quickly.
+            // Bounds of 1–8 platforms and platform ids of 0–40 are plausibility limits that reject
+            // most offsets quickly.
             if (platforms < 1 || platforms > 8) return null;
             int cursor = p + 4;
             if (cursor + 4 * platforms > end) return null;
-            var names = new int[platforms];
+            var platformIds = new int[platforms];
             for (int i = 0; i < platforms; i++)
             {
-                names[i] = ReadInt(b, cursor);
-                if (names[i] < 0 || names[i] > 40) return null;
+                platformIds[i] = ReadInt(b, cursor);
+                if (platformIds[i] < 0 || platformIds[i] > 40) return null;
                 cursor += 4;
             }
 
@@ -263,7 +263,7 @@ namespace caldebex.DeepNorthShaderFix
                         return null;
             return new ShaderBlob
             {
-                Platforms = names,
+                Platforms = platformIds,
                 Offsets = offsets,
                 CompressedLengths = compressed,
                 DecompressedLengths = decompressed,
@@ -310,22 +310,22 @@ namespace caldebex.DeepNorthShaderFix
         public static ShaderSource Read(string bundlePath, string assetPath, string name)
         {
             using (var stream = File.OpenRead(bundlePath))
-            using (var queue = new BundleReader(stream))
+            using (var reader = new BundleReader(stream))
             {
-                var node = queue.GetSerializedNode();
+                var node = reader.GetSerializedNode();
                 // The first 48 bytes are enough to learn where the metadata ends, and the metadata
                 // is then read to that point.
-                byte[] prefix = queue.Read(node.Offset, SerializedFile.HeaderSize);
-                var file = SerializedFile.Parse(queue.Read(node.Offset, SerializedFile.MetadataEnd(prefix)));
+                byte[] prefix = reader.Read(node.Offset, SerializedFile.HeaderSize);
+                var file = SerializedFile.Parse(reader.Read(node.Offset, SerializedFile.MetadataEnd(prefix)));
                 var container = file.GetSingle(SerializedFile.AssetBundleClassId);
-                byte[] payload = queue.Read(node.Offset + file.DataOffset + container.ByteStart, (int)container.ByteSize);
+                byte[] payload = reader.Read(node.Offset + file.DataOffset + container.ByteStart, (int)container.ByteSize);
                 var target = file.GetByPathId(SerializedFile.FindContainerPathId(payload, assetPath));
                 if (target.ClassId != SerializedFile.ShaderClassId)
                     throw new InvalidDataException(assetPath + " is not a shader");
                 return new ShaderSource
                 {
                     Name = name,
-                    Object = queue.Read(node.Offset + file.DataOffset + target.ByteStart, (int)target.ByteSize),
+                    Object = reader.Read(node.Offset + file.DataOffset + target.ByteStart, (int)target.ByteSize),
                     Externals = file.Externals
                 };
             }
@@ -530,40 +530,40 @@ namespace caldebex.DeepNorthShaderFix
             }
         }
 
-        private static int PatchDirect3D(byte[] t, Values values)
+        private static int PatchDirect3D(byte[] program, Values values)
         {
             int distances = 0, offsets = 0;
             int dxbc = 0;
-            while (dxbc + 32 <= t.Length)
+            while (dxbc + 32 <= program.Length)
             {
-                if (t[dxbc] != 'D' || t[dxbc + 1] != 'X' || t[dxbc + 2] != 'B' || t[dxbc + 3] != 'C')
+                if (program[dxbc] != 'D' || program[dxbc + 1] != 'X' || program[dxbc + 2] != 'B' || program[dxbc + 3] != 'C')
                 {
                     dxbc++;
                     continue;
                 }
-                int size = BitConverter.ToInt32(t, dxbc + 24);
+                int size = BitConverter.ToInt32(program, dxbc + 24);
                 // A "DXBC" match with an impossible size is treated as chance data and the scan
                 // moves on one byte.
-                if (size < 32 || dxbc + (long)size > t.Length) { dxbc++; continue; }
+                if (size < 32 || dxbc + (long)size > program.Length) { dxbc++; continue; }
                 // The checksum is checked before any edit, so a container whose stored sum is
                 // already wrong stops the whole patch with -2 instead of being quietly re-signed.
-                if (!DxbcChecksum.Matches(t, dxbc, size))
+                if (!DxbcChecksum.Matches(program, dxbc, size))
                     return -2;
 
                 int patched = 0;
-                int chunks = BitConverter.ToInt32(t, dxbc + 28);
+                int chunks = BitConverter.ToInt32(program, dxbc + 28);
                 for (int index = 0; index < chunks; index++)
                 {
-                    int chunk = dxbc + BitConverter.ToInt32(t, dxbc + 32 + 4 * index);
-                    if (!IsShaderCode(t, chunk)) continue;
+                    int chunk = dxbc + BitConverter.ToInt32(program, dxbc + 32 + 4 * index);
+                    if (!IsShaderCode(program, chunk)) continue;
                     // The chunk length does not count its 8-byte tag and length header. Code is
                     // scanned from chunk + 16, and the end is clamped to the container.
-                    int end = chunk + 8 + BitConverter.ToInt32(t, chunk + 4);
-                    patched += PatchImmediates(t, chunk + 16, Math.Min(end, dxbc + size), values, ref distances, ref offsets);
+                    int end = chunk + 8 + BitConverter.ToInt32(program, chunk + 4);
+                    patched += PatchImmediates(program, chunk + 16, Math.Min(end, dxbc + size), values, ref distances, ref offsets);
                 }
                 // The checksum is rewritten only when a float changed, so an untouched container
                 // keeps its original bytes.
-                if (patched > 0) DxbcChecksum.Write(t, dxbc, size);
+                if (patched > 0) DxbcChecksum.Write(program, dxbc, size);
                 dxbc += size;
             }
             // Both kinds of constant must turn up somewhere in the program, otherwise -3;
@@ -572,19 +572,19 @@ namespace caldebex.DeepNorthShaderFix
             return distances + offsets;
         }
 
-        private static bool IsShaderCode(byte[] t, int chunk) =>
-            t[chunk] == 'S' && t[chunk + 1] == 'H' &&
-            ((t[chunk + 2] == 'E' && t[chunk + 3] == 'X') ||
-             (t[chunk + 2] == 'D' && t[chunk + 3] == 'R'));
+        private static bool IsShaderCode(byte[] program, int chunk) =>
+            program[chunk] == 'S' && program[chunk + 1] == 'H' &&
+            ((program[chunk + 2] == 'E' && program[chunk + 3] == 'X') ||
+             (program[chunk + 2] == 'D' && program[chunk + 3] == 'R'));
 
-        private static int PatchImmediates(byte[] t, int start, int end, Values values, ref int distanceCount, ref int offsetCount)
+        private static int PatchImmediates(byte[] program, int start, int end, Values values, ref int distanceCount, ref int offsetCount)
         {
             int changed = 0;
             // Scan whole DWORDs. An immediate scalar token is followed by one float,
             // an immediate vector token by four.
             for (int position = start; position + 4 <= end;)
             {
-                uint token = BitConverter.ToUInt32(t, position);
+                uint token = BitConverter.ToUInt32(program, position);
                 int components = token == ImmediateScalarToken ? 1 : token == ImmediateVectorToken ? 4 : 0;
                 position += 4;
                 // When a token matches but its floats would run past the end, only the token word
@@ -592,7 +592,7 @@ namespace caldebex.DeepNorthShaderFix
                 if (components == 0 || position + 4L * components > end) continue;
                 for (int i = 0; i < components; i++, position += 4)
                 {
-                    int replaced = values.ReplaceNear(t, position);
+                    int replaced = values.ReplaceNear(program, position);
                     if (replaced == 1) distanceCount++;
                     else if (replaced == 2) offsetCount++;
                     if (replaced != 0) changed++;
@@ -625,9 +625,9 @@ namespace caldebex.DeepNorthShaderFix
                 _offset = radius * YOffsetFactor;
             }
             // 0 = not a target constant, 1 = distance constant, 2 = vertical constant.
-            public int ReplaceNear(byte[] t, int p)
+            public int ReplaceNear(byte[] program, int p)
             {
-                float v = BitConverter.ToSingle(t, p);
+                float v = BitConverter.ToSingle(program, p);
                 int type = Classify(v);
                 if (type == 0) return 0;
                 // The constant's distance from the vanilla value is kept. With radius 20000, 12010
@@ -636,7 +636,7 @@ namespace caldebex.DeepNorthShaderFix
                 float replacement = type == 1 ? _distance + (v - VanillaMinDistance)
                     : v > 0 ? _offset + (v - VanillaYOffset) : -_offset + (v + VanillaYOffset);
                 var bytes = BitConverter.GetBytes(replacement);
-                Buffer.BlockCopy(bytes, 0, t, p, 4);
+                Buffer.BlockCopy(bytes, 0, program, p, 4);
                 return type;
             }
             private static int Classify(float value)

@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -38,9 +39,9 @@ namespace caldebex.DeepNorthShaderFix
         private static readonly MethodInfo MinDistanceDouble =
             SymbolExtensions.GetMethodInfo(() => MinDistanceWide());
 
-        private static System.Collections.Generic.IEnumerable<CodeInstruction> Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            var code = new System.Collections.Generic.List<CodeInstruction>(instructions);
+            var code = new List<CodeInstruction>(instructions);
             int replaced = 0;
             foreach (var instruction in code)
             {
@@ -305,7 +306,7 @@ namespace caldebex.DeepNorthShaderFix
     {
         public string Name = "";
         public byte[] Object = Array.Empty<byte>();
-        public System.Collections.Generic.List<string> Externals = new System.Collections.Generic.List<string>();
+        public List<string> Externals = new List<string>();
 
         public static ShaderSource Read(string bundlePath, string assetPath, string name)
         {
@@ -447,7 +448,7 @@ namespace caldebex.DeepNorthShaderFix
 
         private static byte[] RebuildObject(byte[] shaderObject, ShaderBlob blob, byte[][][] chunks)
         {
-            var tail = new System.Collections.Generic.List<byte>();
+            var tail = new List<byte>();
             uint offset = 0;
             var offsets = new uint[chunks.Length][];
             var sizes = new uint[chunks.Length][];
@@ -483,7 +484,7 @@ namespace caldebex.DeepNorthShaderFix
             return result;
         }
 
-        private static void RemapDependencies(byte[] shaderObject, System.Collections.Generic.List<string> sourceExternals, System.Collections.Generic.List<string> targetExternals)
+        private static void RemapDependencies(byte[] shaderObject, List<string> sourceExternals, List<string> targetExternals)
         {
             var blob = ShaderBlob.Find(shaderObject);
             int p = blob.SuffixStart;
@@ -520,7 +521,7 @@ namespace caldebex.DeepNorthShaderFix
             return lz4;
         }
 
-        private static void WriteArrays(System.Collections.Generic.List<byte> list, uint[][] arrays)
+        private static void WriteArrays(List<byte> list, uint[][] arrays)
         {
             list.AddRange(BitConverter.GetBytes(arrays.Length));
             foreach (var array in arrays)

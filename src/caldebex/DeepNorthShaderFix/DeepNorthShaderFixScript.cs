@@ -2,6 +2,8 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Configuration;
@@ -714,10 +716,10 @@ internal static class PoleShaders
             CacheFormat.ToString(),
         });
 
-        using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+        using (MD5 md5 = MD5.Create())
         {
-            byte[] hash = md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(key));
-            System.Text.StringBuilder name = new(target.Name.Substring(target.Name.IndexOf('/') + 1));
+            byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(key));
+            StringBuilder name = new(target.Name.Substring(target.Name.IndexOf('/') + 1));
             name.Append('_');
             for (int i = 0; i < 8; i++) name.Append(hash[i].ToString("x2"));
             return name.Append(CacheExtension).ToString();

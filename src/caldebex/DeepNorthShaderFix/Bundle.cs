@@ -47,35 +47,35 @@ internal static class Md5
         for (var i = 0; i < 64; i++)
         {
             uint f;
-            int round;
+            int word;
             if (i < 16)
             {
                 f = (b & c) | (~b & d);
-                round = i;
+                word = i;
             }
             else if (i < 32)
             {
                 f = (d & b) | (~d & c);
                 // Each round reads the message words in its own order (5i+1, 3i+5 and 7i, each mod
                 // 16), so every round visits all 16 words once.
-                round = (5 * i + 1) & 15;
+                word = (5 * i + 1) & 15;
             }
             else if (i < 48)
             {
                 f = b ^ c ^ d;
-                round = (3 * i + 5) & 15;
+                word = (3 * i + 5) & 15;
             }
             else
             {
                 f = c ^ (b | ~d);
-                round = (7 * i) & 15;
+                word = (7 * i) & 15;
             }
 
             // The registers rotate a←d, d←c, c←b; only b receives the new value.
             var old = d;
             d = c;
             c = b;
-            var sum = a + f + Constants[i] + m[round];
+            var sum = a + f + Constants[i] + m[word];
             // Rotate left. Shifts run from 4 to 23, so neither shift count is ever 0 or 32.
             b += (sum << Shifts[i]) | (sum >> (32 - Shifts[i]));
             a = old;
